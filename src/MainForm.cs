@@ -145,7 +145,7 @@ public sealed class MainForm : Form
         fieldHost.Controls.Add(fields);
 
         Label targetLabel = new() { Text = "Grandmaster (Hostname or IP Address)", AutoSize = true, Location = new Point(12, 10) };
-        _grandmasterAddress = new TextBox { Location = new Point(15, 32), Width = 200, PlaceholderText = "e.g. 192.168.1.10" };
+        _grandmasterAddress = new TextBox { Location = new Point(15, 32), Width = 200 };
         Label domainLabel = new() { Text = "Domain", AutoSize = true, Location = new Point(232, 14) };
         Label domainInfo = new()
         {
@@ -309,7 +309,7 @@ public sealed class MainForm : Form
         {
             // The PTP seconds are counted from the Unix epoch on the TAI scale. Subtracting the
             // announced offset gives UTC, for example 1 000 000 037 TAI becomes 1 000 000 000 UTC.
-            DateTime asTai = DateTime.UnixEpoch.AddSeconds(tai);
+            DateTime asTai = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(tai);
             DateTime asUtc = asTai.AddSeconds(-a.CurrentUtcOffset);
             this.Set("PTP Time (TAI)", asTai.ToString("dd/MM/yyyy HH:mm:ss.fff") + " TAI");
             this.Set("PTP Time as UTC", asUtc.ToString("dd/MM/yyyy HH:mm:ss.fff") + " UTC");
