@@ -6,6 +6,7 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 byte domain = 0;
 bool degraded = false, oneStep = false, ntp = true;
@@ -116,7 +117,7 @@ void ServeNtp(Socket socket)
         byte[] reply = new byte[48];
         reply[0] = 0x1C; // leap indicator 0, version 3, mode 4 (server)
         reply[1] = 1;    // stratum 1
-        reply[12] = (byte)'G'; reply[13] = (byte)'P'; reply[14] = (byte)'S'; // reference "GPS"
+        Encoding.ASCII.GetBytes("GPS").CopyTo(reply, 12); // reference identifier
         Array.Copy(request, 40, reply, 24, 8); // originate = the client's transmit timestamp
         WriteNtpTimestamp(reply, 16, received);
         WriteNtpTimestamp(reply, 32, received);

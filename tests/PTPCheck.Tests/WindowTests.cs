@@ -33,8 +33,9 @@ public class WindowTests
         using Window window = new();
         window.Start(address);
         Assert.Equal(Color.Firebrick, window.Status.ForeColor);
+        // A name that does not resolve shows the resolver's own message in place of the idle line.
         Assert.Equal(status ?? window.Status.Text, window.Status.Text);
-        Assert.NotEqual(string.Empty, window.Status.Text);
+        Assert.DoesNotContain("Idle", window.Status.Text);
         Assert.Null(window.Monitor);
         Assert.Equal("Start", window.StartButton.Text);
         Assert.True(window.Address.Enabled);
