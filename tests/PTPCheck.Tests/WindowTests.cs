@@ -104,25 +104,25 @@ public class WindowTests
         // The grandmaster's clock runs 2 s ahead of this PC's: the PC is 2000 ms behind it.
         using Window window = new("--clock-offset 2");
         window.Start(GrandmasterAddress);
-        Assert.True(window.WaitFor(() => window.Field("SNTP Cross-check").Text.Contains("agrees")), window.Field("SNTP Cross-check").Text);
+        Assert.True(window.WaitFor(() => window.Field("Offset From Master").Text.EndsWith(" ms")), window.Field("Offset From Master").Text);
         Assert.InRange(Number(window.Field("Mean Path Delay").Text), 0, 50_000);
         Assert.InRange(Number(window.Field("Offset From Master").Text), -2020, -1980);
-        Assert.InRange(Number(window.Field("SNTP Cross-check").Text), -2020, -1980);
-        // The PC's error cancels out of the measured TAI - UTC.
-        Assert.True(window.WaitFor(() => window.TaiVerdict.Text.StartsWith("PASS")), window.TaiVerdict.Text);
     }
 
     [Theory]
-    [InlineData("")]
+    [InlineData("--clock-offset 2")]
     [InlineData("--no-ntp")]
     public void SntpCrossCheck_AgreesWithPtpOrSaysThereIsNoReply(string options)
     {
         using Window window = new(options);
         window.Start(GrandmasterAddress);
-        if (options.Length == 0)
+        if (options != "--no-ntp")
         {
+            // The unit's clock, 2 s ahead of this PC's, is the UTC reference: the PC's error
+            // shows here and cancels out of the measured TAI - UTC.
             Assert.True(window.WaitFor(() => window.Field("SNTP Cross-check").Text.Contains("agrees with PTP")), window.Field("SNTP Cross-check").Text);
-            Assert.InRange(Number(window.Field("SNTP Cross-check").Text), -20, 20);
+            Assert.InRange(Number(window.Field("SNTP Cross-check").Text), -2020, -1980);
+            Assert.True(window.WaitFor(() => window.TaiVerdict.Text.StartsWith("PASS")), window.TaiVerdict.Text);
             return;
         }
         window.AssertField("Measured TAI - UTC", "No NTP reply from the unit - cannot establish UTC reference");
