@@ -98,14 +98,14 @@ public sealed class MainForm : Form
         fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 24));
         fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190));
         fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        string? usedSections = null;
+        string? currentSection = null;
         // Fields is grouped by section, and a heading row is emitted whenever the section changes.
         // A section split into non-adjacent runs would therefore get two headings.
         foreach ((string section, string field, string tip) in Fields)
         {
-            if (section != usedSections)
+            if (section != currentSection)
             {
-                usedSections = section;
+                currentSection = section;
                 Label heading = new()
                 {
                     Text = section.ToUpperInvariant(),
