@@ -353,7 +353,7 @@ public sealed class MainForm : Form
             bool pass = Math.Abs(taiUtc - ExpectedTaiOffset) <= TaiToleranceSeconds;
             _taiVerdict.ForeColor = pass ? Color.ForestGreen : Color.Firebrick;
             _taiVerdict.Text = pass
-                                   ? $"PASS  -  PTP time is UTC {(double)ExpectedTaiOffset:+0}s  ({taiUtc:+0.000} s measured)"
+                                   ? $"PASS  -  PTP time is UTC {ExpectedTaiOffset:+0}s  ({taiUtc:+0.000} s measured)"
                                    : $"FAIL  -  PTP time is UTC {taiUtc:+0.000}s, expected {ExpectedTaiOffset:+0}s";
         }
         else if (snapshot.AnnounceCount == 0)
