@@ -78,13 +78,13 @@ public static class Ptp
         // The 48-bit seconds field is split into a 16-bit high part and a 32-bit low part;
         // shifting the high part by 32 rebuilds it. Example: bytes 00 01 00 00 00 02 give (1 <<
         // 32) | 2 = 4294967298 seconds.
-        ulong seconds = BinaryPrimitives.ReadUInt16BigEndian(buffer[offset..]);
+        ulong high = BinaryPrimitives.ReadUInt16BigEndian(buffer[offset..]);
         ulong low = BinaryPrimitives.ReadUInt32BigEndian(buffer[(offset + 2)..]);
         uint nanoseconds = BinaryPrimitives.ReadUInt32BigEndian(buffer[(offset + 6)..]);
         // Nanoseconds are added as a fraction of a second, so a double result loses sub-nanosecond
         // precision once seconds grow large. The buffer must hold offset + 10 bytes or the reads
         // throw.
-        return ((seconds << 32) | low) + nanoseconds * 1e-9;
+        return ((high << 32) | low) + nanoseconds * 1e-9;
     }
 
     /// <summary>
